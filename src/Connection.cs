@@ -140,9 +140,9 @@ namespace dorvaVik.Network
                     Manager.Instance.OnConnectionError(this, e);
                 else
                     Manager.Instance.Log(LogLevel.LL_WARNING, "connection connect exception: " + e);
+                return false;
             }
 
-            // Also reached after a caught exception, so true does not mean the connect started.
             return true;
 
         }

@@ -61,9 +61,11 @@ namespace dorvaVik.Network
         //生成指定区间的随机数[min, max]
         public uint rgen(uint minN, uint maxN)
         {
-            // Unsigned arithmetic: if maxN < minN the width wraps to a huge value; with minN 0 and
-            // maxN uint.MaxValue, w + 1 wraps to 0 and the division throws DivideByZeroException.
+            // Unsigned arithmetic: if maxN < minN the width wraps to a huge value.
             uint w = maxN - minN;
+            // Over the whole range w + 1 wraps to 0, and every draw is in range.
+            if (w == uint.MaxValue)
+                return this.gen();
             uint maxU = uint.MaxValue;
             // fac is the bucket size. Each accepted value n in [0, w] covers fac consecutive raw
             // outputs, so results stay evenly spread; raw values past the last full bucket are
@@ -140,6 +142,8 @@ namespace dorvaVik.Network
         public uint rgen(uint minN, uint maxN)
         {
             uint w = maxN - minN;
+            if (w == uint.MaxValue)
+                return this.gen();
             uint maxU = uint.MaxValue;
             uint fac = maxU / (w + 1);
             if (0 == maxU % (w + 1) - w)
@@ -457,9 +461,8 @@ namespace dorvaVik.Network
                         filestream = File.Create(logpath);
                     }else
                     {
-                        // OpenWrite starts at the beginning of the file without truncating it, so
-                        // new lines overwrite the old content in place.
-                        filestream = File.OpenWrite(logpath);
+                        // An existing file of the same name is appended to.
+                        filestream = File.Open(logpath, FileMode.Append);
                     }
                     
                     
@@ -564,10 +567,9 @@ namespace dorvaVik.Network
                 {
                     Manager.Instance.Log(LogLevel.LL_ERROR, "server start failed, server [" + this + "], exception :" + e);
                 }
+                return false;
             }
 
-            // Returns true even when binding or listening threw, so OpenServer can hand back a
-            // server that is not listening.
             return true;
         }
 		

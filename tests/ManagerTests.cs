@@ -141,6 +141,9 @@ namespace dorvaVik.Network.Tests
         {
             int port = FreePort();
             Assert.Null(this.manager.OpenServer(NoSuchHost, port));
+            Server first = this.manager.OpenServer("127.0.0.1", port);
+            Assert.Null(this.manager.OpenServer("127.0.0.1", port));
+            first.Close();
         }
 
         [Fact]
@@ -157,6 +160,7 @@ namespace dorvaVik.Network.Tests
         public void OpenConnection_GivesNullWhenItCannotConnect()
         {
             Assert.Null(this.manager.OpenConnection(NoSuchHost, FreePort()));
+            Assert.Null(this.manager.OpenConnection("127.0.0.1", 70000));
         }
 
         [Fact]
@@ -282,9 +286,14 @@ namespace dorvaVik.Network.Tests
             string[] paths = new[] { now, now.AddSeconds(1) }
                 .Select(t => Path.Combine(folder, "ntlog." + t.Year + t.Month + t.Day + t.Hour + t.Minute + t.Second + ".log"))
                 .ToArray();
+            foreach (string path in paths)
+            {
+                File.WriteAllText(path, "an earlier run's line\n");
+            }
             this.manager.OnNetworkLog = null;
             this.manager.Log(LogLevel.LL_WARNING, "to the file");
-            string[] lines = File.ReadAllLines(paths.Single(path => File.Exists(path) && File.ReadAllText(path).Contains("to the file")));
+            string[] lines = File.ReadAllLines(paths.Single(path => File.ReadAllText(path).Contains("to the file")));
+            Assert.Equal("an earlier run's line", lines[0]);
             Assert.Contains(lines, line => System.Text.RegularExpressions.Regex.IsMatch(line, @"^\[.+\]\[WARNING\]to the file$"));
         }
 

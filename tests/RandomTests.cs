@@ -58,5 +58,14 @@ namespace dorvaVik.Network.Tests
             Assert.Throws<ArgumentException>(() => new WELLRNG512(new uint[15]));
             Assert.Throws<ArgumentException>(() => new WELLRNG512(new uint[17]));
         }
+
+        [Fact]
+        public void Rgen_OverTheWholeRange_GivesTheNextDraw()
+        {
+            LFSR113 lfsr = new LFSR113(987654321, 987654321, 987654321, 987654321);
+            Assert.Equal(Lfsr113Start[0], lfsr.rgen(0, uint.MaxValue));
+            WELLRNG512 well = new WELLRNG512(OneToSixteen());
+            Assert.Equal(Well512Start[0], well.rgen(0, uint.MaxValue));
+        }
     }
 }
