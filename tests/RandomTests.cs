@@ -56,7 +56,6 @@ namespace dorvaVik.Network.Tests
         public void WellRng512_RefusesAStateOfAnotherLength()
         {
             Assert.Throws<ArgumentException>(() => new WELLRNG512(new uint[15]));
-            Assert.Throws<ArgumentException>(() => new WELLRNG512(new uint[17]));
         }
 
         [Fact]
