@@ -125,6 +125,10 @@ namespace dorvaVik.Network
             try
             {
                 var remote_endpoint_ = new IPEndPoint(remote_address_, port);
+                if (this.socket != null)
+                    this.socket.Close();
+                // A new socket has no receive loop yet, so Start begins one.
+                this.receiveBuffer = null;
                 // Only IPv4 addresses are used, to match GetIpAddressV4.
                 this.socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                 socket.ReceiveTimeout = receiveTimeout;
@@ -267,6 +271,8 @@ namespace dorvaVik.Network
                 }
                 catch (Exception e)
                 {
+                    // The frame was not sent, so later messages must not wait for it.
+                    leftSendingBytes = 0;
                     if (Manager.Instance.OnConnectionError != null)
                         Manager.Instance.OnConnectionError(this, e);
                     else
@@ -386,9 +392,12 @@ namespace dorvaVik.Network
                 {
                     Manager.Instance.Log(LogLevel.LL_WARNING, "BeginReceive OnReceiveBody buff null");
                 }
-                catch (SocketException)
+                catch (SocketException e)
                 {
-                    Manager.Instance.Log(LogLevel.LL_WARNING, "socket error");
+                    if (Manager.Instance.OnConnectionError != null)
+                        Manager.Instance.OnConnectionError(this, e);
+                    else
+                        Manager.Instance.Log(LogLevel.LL_WARNING, "socket error");
                 }
                 catch (ObjectDisposedException)
                 {

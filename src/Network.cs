@@ -223,6 +223,8 @@ namespace dorvaVik.Network
 
          // log stream writer
         private StreamWriter _logWriter = null;
+        // Log runs on socket threads too, so the log file is written under this lock.
+        private readonly object _logLocker = new object();
 
         //单例
         private Manager()
@@ -434,7 +436,7 @@ namespace dorvaVik.Network
             {
                 this.OnNetworkLog(level, msg);
             }
-            else
+            else lock (this._logLocker)
             {
                 if (this._logWriter == null)
                 {
@@ -484,7 +486,8 @@ namespace dorvaVik.Network
             IPAddress ip = null;
             if (IPAddress.TryParse(address, out ip))
             {
-                return ip;
+                // Only an IPv4 literal is returned, as for host names below.
+                return ip.AddressFamily == AddressFamily.InterNetwork ? ip : null;
             }
 
             // get host by dns, select first ip with AddressFamily.InterNetwork
@@ -567,6 +570,7 @@ namespace dorvaVik.Network
                 {
                     Manager.Instance.Log(LogLevel.LL_ERROR, "server start failed, server [" + this + "], exception :" + e);
                 }
+                this.Close();
                 return false;
             }
 
@@ -601,6 +605,10 @@ namespace dorvaVik.Network
                      // A connection rejected by OnNewConnection is never started.
                      conn.Start();
                 }
+                else
+                {
+                    acceptSocket.Close();
+                }
 
 				//继续侦听
                 // accept new
@@ -617,6 +625,18 @@ namespace dorvaVik.Network
                 else
                 {
                     Manager.Instance.Log(LogLevel.LL_ERROR, "server accept connection failed, server [" + this + "], exception :" + e);
+                }
+                // Only this client failed, so the others are still accepted.
+                if (acceptSocket != null)
+                {
+                    try
+                    {
+                        this._serverSocket.BeginAccept(OnAccept, this);
+                    }
+                    catch (ObjectDisposedException)
+                    {
+                        Manager.Instance.Log(LogLevel.LL_MESSAGE, "server [" + this + "] closed");
+                    }
                 }
             }
         }

@@ -120,10 +120,15 @@ namespace dorvaVik.Network.Tests
             this.manager.OnNewConnection = conn =>
             {
                 this.accepted.Enqueue(conn);
-                return this.accepted.Count > 1;
+                if (this.accepted.Count == 1)
+                {
+                    throw new InvalidOperationException("caller failed");
+                }
+                return this.accepted.Count > 2;
             };
             Server server = this.manager.OpenServer("127.0.0.1", port);
             Assert.NotNull(server);
+            this.Connect(port).Send(new Text { Value = "failed" });
             this.Connect(port).Send(new Text { Value = "refused" });
             this.Connect(port).Send(new Text { Value = "started" });
             Assert.True(this.Pump(() => this.received.Contains("started")));
@@ -149,9 +154,19 @@ namespace dorvaVik.Network.Tests
         [Fact]
         public void OpenConnection_ConnectsAndStartsReceiving()
         {
-            Server server = this.OpenPair(out Connection client, out Connection serverSide);
-            serverSide.Send(new Text { Value = "to client" });
+            int port = FreePort();
+            Server server = this.manager.OpenServer("127.0.0.1", port);
+            Connection client = this.Connect(port);
+            Assert.True(this.Pump(() => this.accepted.Count == 1));
+            this.accepted.ToArray()[0].Send(new Text { Value = "to client" });
             Assert.True(this.Pump(() => this.received.Contains("to client")));
+
+            // The same connection connects again after a disconnect, and receives again.
+            client.Disconnect(1000);
+            Assert.True(client.Connect("127.0.0.1", port, 5000, 5000));
+            Assert.True(this.Pump(() => this.connected.Count == 2 && this.accepted.Count == 2));
+            this.accepted.ToArray()[1].Send(new Text { Value = "again" });
+            Assert.True(this.Pump(() => this.received.Contains("again")));
             server.Close();
         }
 
