@@ -28,7 +28,7 @@ namespace dorvaVik.Network
         /// <summary>
         /// Holds the last body receive started from a callback, so its wait handle can be checked.
         /// </summary>
-        private IAsyncResult ret;
+        private IAsyncResult receiveResult;
 
         public override string ToString()
         {
@@ -50,8 +50,8 @@ namespace dorvaVik.Network
         /// Counters for the frame being read: bytes still missing and the full target. Their
         /// difference is where the next partial read lands in receiveBuffer.
         /// </summary>
-        private int lefeRecvingBytes = 0;
-        private int totalRecvingBytes = 0;
+        private int leftReceivingBytes = 0;
+        private int totalReceivingBytes = 0;
         /// <summary>
         /// Same pair for the frame being sent. A nonzero leftSendingBytes means a send is in
         /// progress, so new messages must wait in the queue.
@@ -63,7 +63,7 @@ namespace dorvaVik.Network
         /// Guards the send state and queue between Send and the send callback.
         /// </summary>
         readonly object locker = new object();
-        readonly object ReceivelLocker = new object();
+        readonly object receiveLocker = new object();
 
         public Connection()
         {
@@ -113,18 +113,18 @@ namespace dorvaVik.Network
             if (this.socket != null && this.socket.Connected)
                 return true;
 
-            IPAddress remote_address_ = Manager.Instance.GetIpAddressV4(address);
+            IPAddress remoteAddress = Manager.Instance.GetIpAddressV4(address);
 
-            if (remote_address_ == null)
+            if (remoteAddress == null)
             {
                 Manager.Instance.Log(LogLevel.LL_ERROR, "address " + address + " is not a vaild address");
                 return false;
             }
             // IPv4.    
-            Manager.Instance.Log(LogLevel.LL_MESSAGE, "connect to " + remote_address_ + ":" + port);
+            Manager.Instance.Log(LogLevel.LL_MESSAGE, "connect to " + remoteAddress + ":" + port);
             try
             {
-                var remote_endpoint_ = new IPEndPoint(remote_address_, port);
+                var remoteEndPoint = new IPEndPoint(remoteAddress, port);
                 if (this.socket != null)
                     this.socket.Close();
                 // A new socket has no receive loop yet, so Start begins one.
@@ -135,7 +135,7 @@ namespace dorvaVik.Network
                 socket.SendTimeout = sendTimeout;
                 
                 // OnConnected runs on a pool thread when the connect completes.
-                socket.BeginConnect(remote_endpoint_, OnConnected, this);
+                socket.BeginConnect(remoteEndPoint, OnConnected, this);
 
             }
             catch (Exception e)
@@ -167,9 +167,9 @@ namespace dorvaVik.Network
             try
             {
                 // Each frame begins by reading exactly the 2-byte length prefix at offset 0.
-                lefeRecvingBytes = totalRecvingBytes = PacketHeaderSize;
-                this.socket.BeginReceive(receiveBuffer, 0, lefeRecvingBytes, SocketFlags.None, OnReceiveHeader, this);
-                Manager.Instance.Log(LogLevel.LL_DEBUG, "connection need read header size " + lefeRecvingBytes);
+                leftReceivingBytes = totalReceivingBytes = PacketHeaderSize;
+                this.socket.BeginReceive(receiveBuffer, 0, leftReceivingBytes, SocketFlags.None, OnReceiveHeader, this);
+                Manager.Instance.Log(LogLevel.LL_DEBUG, "connection need read header size " + leftReceivingBytes);
             }
             catch (Exception e)
             {
@@ -256,10 +256,10 @@ namespace dorvaVik.Network
                     // above.
                     totalSendingBytes = leftSendingBytes = PacketHeaderSize + bodySize;
                     Manager.Instance.Log(LogLevel.LL_DEBUG, "connection _Send need send size " + leftSendingBytes + " name " + name);
-                    IAsyncResult ret = this.socket.BeginSend(sendBuffer, 0, leftSendingBytes, SocketFlags.None, out SocketError ErrorCode, OnSendMessage, this);
-                    if (ErrorCode != SocketError.Success)
+                    IAsyncResult ret = this.socket.BeginSend(sendBuffer, 0, leftSendingBytes, SocketFlags.None, out SocketError errorCode, OnSendMessage, this);
+                    if (errorCode != SocketError.Success)
                     {
-                        Manager.Instance.Log(LogLevel.LL_ERROR, "Failed to _Send Callback OnSendMessage server." + ErrorCode);
+                        Manager.Instance.Log(LogLevel.LL_ERROR, "Failed to _Send Callback OnSendMessage server." + errorCode);
                     }
                     // Waits up to 5 seconds for the send to complete, and only logs if it times
                     // out.
@@ -344,18 +344,18 @@ namespace dorvaVik.Network
                     return;
                 }
 
-                lefeRecvingBytes -= n;
-                Manager.Instance.Log(LogLevel.LL_DEBUG, "connection OnReceiveHeader read header size " + n + " lefeRecvingBytes " + lefeRecvingBytes);
-                if (lefeRecvingBytes > 0)
+                leftReceivingBytes -= n;
+                Manager.Instance.Log(LogLevel.LL_DEBUG, "connection OnReceiveHeader read header size " + n + " lefeRecvingBytes " + leftReceivingBytes);
+                if (leftReceivingBytes > 0)
                 {
                     // Continues the read right after the bytes already received.
-                    socket.BeginReceive(receiveBuffer, totalRecvingBytes - lefeRecvingBytes, lefeRecvingBytes, SocketFlags.None, OnReceiveHeader, this);
-                    Manager.Instance.Log(LogLevel.LL_DEBUG, "connection OnReceiveHeader need read header size " + lefeRecvingBytes);
+                    socket.BeginReceive(receiveBuffer, totalReceivingBytes - leftReceivingBytes, leftReceivingBytes, SocketFlags.None, OnReceiveHeader, this);
+                    Manager.Instance.Log(LogLevel.LL_DEBUG, "connection OnReceiveHeader need read header size " + leftReceivingBytes);
                     return;
                 }
-                if (lefeRecvingBytes < 0)
+                if (leftReceivingBytes < 0)
                 {
-                    Manager.Instance.Log(LogLevel.LL_ERROR, "connection OnReceiveHeader read left header byte more then need " + lefeRecvingBytes);
+                    Manager.Instance.Log(LogLevel.LL_ERROR, "connection OnReceiveHeader read left header byte more then need " + leftReceivingBytes);
                     if (Manager.Instance.OnConnectionError != null)
                         Manager.Instance.OnConnectionError(this, null);
                     return;
@@ -377,12 +377,12 @@ namespace dorvaVik.Network
                 }
 
                 // A zero size is not checked here.
-                lefeRecvingBytes = totalRecvingBytes = (int)size;
+                leftReceivingBytes = totalReceivingBytes = (int)size;
                 try
                 {
-                    Manager.Instance.Log(LogLevel.LL_DEBUG, "connection OnReceiveHeader call OnReceiveBody  need read body size " + lefeRecvingBytes + " buffsize " + receiveBuffer.Length);
-                    ret = this.socket.BeginReceive(receiveBuffer, 0, lefeRecvingBytes, SocketFlags.None, OnReceiveBody, this);
-                    var AsyncWaitHandle = ret.AsyncWaitHandle.WaitOne(5000, true);
+                    Manager.Instance.Log(LogLevel.LL_DEBUG, "connection OnReceiveHeader call OnReceiveBody  need read body size " + leftReceivingBytes + " buffsize " + receiveBuffer.Length);
+                    receiveResult = this.socket.BeginReceive(receiveBuffer, 0, leftReceivingBytes, SocketFlags.None, OnReceiveBody, this);
+                    var AsyncWaitHandle = receiveResult.AsyncWaitHandle.WaitOne(5000, true);
                     if (!AsyncWaitHandle)
                     {
                         Manager.Instance.Log(LogLevel.LL_ERROR, "Failed to OnReceiveHeader Callback OnReceiveBody server.");
@@ -439,23 +439,23 @@ namespace dorvaVik.Network
                     return;
                 }
                 Manager.Instance.Log(LogLevel.LL_DEBUG, "connection OnReceiveBody read body size " + n);
-                lefeRecvingBytes -= n;
-                if (lefeRecvingBytes > 0)
+                leftReceivingBytes -= n;
+                if (leftReceivingBytes > 0)
                 {
-                    Manager.Instance.Log(LogLevel.LL_DEBUG, "connection OnReceiveBody need read body size " + lefeRecvingBytes);
-                    // Continues at totalRecvingBytes - lefeRecvingBytes. For example, a 16-byte
+                    Manager.Instance.Log(LogLevel.LL_DEBUG, "connection OnReceiveBody need read body size " + leftReceivingBytes);
+                    // Continues at totalReceivingBytes - leftReceivingBytes. For example, a 16-byte
                     // body after 10 bytes resumes at offset 6.
-                    ret = this.socket.BeginReceive(receiveBuffer, totalRecvingBytes - lefeRecvingBytes, lefeRecvingBytes, SocketFlags.None, OnReceiveBody, this);
-                    var AsyncWaitHandle = ret.AsyncWaitHandle.WaitOne(5000, true);
+                    receiveResult = this.socket.BeginReceive(receiveBuffer, totalReceivingBytes - leftReceivingBytes, leftReceivingBytes, SocketFlags.None, OnReceiveBody, this);
+                    var AsyncWaitHandle = receiveResult.AsyncWaitHandle.WaitOne(5000, true);
                     if (!AsyncWaitHandle)
                     {
                         Manager.Instance.Log(LogLevel.LL_ERROR, "Failed to OnReceiveBody Callback OnReceiveBody server.");
                     }
                     return;
                 }
-                if (lefeRecvingBytes < 0)
+                if (leftReceivingBytes < 0)
                 {
-                    Manager.Instance.Log(LogLevel.LL_ERROR, "connection OnReceiveBody  read left body byte more then need " + lefeRecvingBytes);
+                    Manager.Instance.Log(LogLevel.LL_ERROR, "connection OnReceiveBody  read left body byte more then need " + leftReceivingBytes);
 
                     if (Manager.Instance.OnConnectionError != null)
                         Manager.Instance.OnConnectionError(this, null);
@@ -482,7 +482,7 @@ namespace dorvaVik.Network
                     else
                     {
                         object message = null;
-                        using (var ms = new System.IO.MemoryStream(receiveBuffer, 1 + nameLen, totalRecvingBytes - nameLen-1))
+                        using (var ms = new System.IO.MemoryStream(receiveBuffer, 1 + nameLen, totalReceivingBytes - nameLen-1))
                         {
                             message = ProtoBuf.Serializer.NonGeneric.Deserialize(type, ms);
                         }
@@ -496,9 +496,9 @@ namespace dorvaVik.Network
 
                 // Resetting to header size starts the next frame. Skipping this would stop all
                 // further receiving.
-                lefeRecvingBytes = totalRecvingBytes = (int)Connection.PacketHeaderSize;
-                this.socket.BeginReceive(receiveBuffer, 0, lefeRecvingBytes, SocketFlags.None, OnReceiveHeader, this);
-                Manager.Instance.Log(LogLevel.LL_DEBUG, "connection OnReceiveBody need read header size " + lefeRecvingBytes + " name " + name);
+                leftReceivingBytes = totalReceivingBytes = (int)Connection.PacketHeaderSize;
+                this.socket.BeginReceive(receiveBuffer, 0, leftReceivingBytes, SocketFlags.None, OnReceiveHeader, this);
+                Manager.Instance.Log(LogLevel.LL_DEBUG, "connection OnReceiveBody need read header size " + leftReceivingBytes + " name " + name);
             }
             catch (ObjectDisposedException)
             {
