@@ -263,8 +263,7 @@ namespace dorvaVik.Network
                     }
                     // Waits up to 5 seconds for the send to complete, and only logs if it times
                     // out.
-                    var AsyncWaitHandle = ret.AsyncWaitHandle.WaitOne(5000, true);
-                    if (!AsyncWaitHandle)
+                    if (!ret.AsyncWaitHandle.WaitOne(5000, true))
                     {
                         Manager.Instance.Log(LogLevel.LL_ERROR, "Failed to _Send Callback OnSendMessage server.");
                     }
@@ -377,13 +376,12 @@ namespace dorvaVik.Network
                 }
 
                 // A zero size is not checked here.
-                leftReceivingBytes = totalReceivingBytes = (int)size;
+                leftReceivingBytes = totalReceivingBytes = size;
                 try
                 {
                     Manager.Instance.Log(LogLevel.LL_DEBUG, "connection OnReceiveHeader call OnReceiveBody  need read body size " + leftReceivingBytes + " buffsize " + receiveBuffer.Length);
                     receiveResult = this.socket.BeginReceive(receiveBuffer, 0, leftReceivingBytes, SocketFlags.None, OnReceiveBody, this);
-                    var AsyncWaitHandle = receiveResult.AsyncWaitHandle.WaitOne(5000, true);
-                    if (!AsyncWaitHandle)
+                    if (!receiveResult.AsyncWaitHandle.WaitOne(5000, true))
                     {
                         Manager.Instance.Log(LogLevel.LL_ERROR, "Failed to OnReceiveHeader Callback OnReceiveBody server.");
                     }
@@ -446,8 +444,7 @@ namespace dorvaVik.Network
                     // Continues at totalReceivingBytes - leftReceivingBytes. For example, a 16-byte
                     // body after 10 bytes resumes at offset 6.
                     receiveResult = this.socket.BeginReceive(receiveBuffer, totalReceivingBytes - leftReceivingBytes, leftReceivingBytes, SocketFlags.None, OnReceiveBody, this);
-                    var AsyncWaitHandle = receiveResult.AsyncWaitHandle.WaitOne(5000, true);
-                    if (!AsyncWaitHandle)
+                    if (!receiveResult.AsyncWaitHandle.WaitOne(5000, true))
                     {
                         Manager.Instance.Log(LogLevel.LL_ERROR, "Failed to OnReceiveBody Callback OnReceiveBody server.");
                     }
@@ -496,7 +493,7 @@ namespace dorvaVik.Network
 
                 // Resetting to header size starts the next frame. Skipping this would stop all
                 // further receiving.
-                leftReceivingBytes = totalReceivingBytes = (int)Connection.PacketHeaderSize;
+                leftReceivingBytes = totalReceivingBytes = Connection.PacketHeaderSize;
                 this.socket.BeginReceive(receiveBuffer, 0, leftReceivingBytes, SocketFlags.None, OnReceiveHeader, this);
                 Manager.Instance.Log(LogLevel.LL_DEBUG, "connection OnReceiveBody need read header size " + leftReceivingBytes + " name " + name);
             }

@@ -94,7 +94,7 @@ namespace dorvaVik.Network
         public Double fgen()
         {
             // Divides by uint.MaxValue rather than 2^32, so both ends 0.0 and 1.0 can occur.
-            return this.gen() * 1.0 / 4294967295.0; //uint.MaxValue=4294967295
+            return this.gen() * 1.0 / uint.MaxValue;
         }
     };
 
@@ -164,7 +164,7 @@ namespace dorvaVik.Network
         public Double fgen()
         {
             // Divides by uint.MaxValue rather than 2^32, so both ends 0.0 and 1.0 can occur.
-            return this.gen() * 1.0 / 4294967295.0; //uint.MaxValue=4294967295
+            return this.gen() * 1.0 / uint.MaxValue;
         }
     };
 
@@ -614,7 +614,7 @@ namespace dorvaVik.Network
                 // accept new
                 this._serverSocket.BeginAccept(OnAccept, this);
             }
-            catch (ObjectDisposedException oe)
+            catch (ObjectDisposedException)
             {
                 Manager.Instance.Log(LogLevel.LL_MESSAGE, "server [" + this + "] closed");
             }
