@@ -297,10 +297,7 @@ namespace dorvaVik.Network
                 socket.SendTimeout = 3000;
                 socket.ReceiveTimeout = 5000;
 
-                if (!Start())
-                {
-
-                }
+                Start();
 
                 if (Manager.Instance.OnConnected != null)
                 {
@@ -486,10 +483,6 @@ namespace dorvaVik.Network
                         Manager.Instance.AddMessage(this, message);
                     }
                 }
-                else
-                {
-
-                }
 
                 // Resetting to header size starts the next frame. Skipping this would stop all
                 // further receiving.
@@ -527,10 +520,6 @@ namespace dorvaVik.Network
                         {
                             Manager.Instance.OnDisconnect(this);
                         }
-                        else
-                        {
-
-                        }
                         return;
                     }
                     leftSendingBytes -= n;
@@ -543,10 +532,6 @@ namespace dorvaVik.Network
                         if (sendQueue.Count > 0)
                         {
                             _Send(sendQueue.Dequeue());
-                        }
-                        else
-                        {
-
                         }
                     }
                     else if (leftSendingBytes > 0)
